@@ -1,8 +1,5 @@
 using System.IO;
-using RoR2;
-using SoulboundNoKill;
-using UnityEngine;
-using UnityEngine.Networking;
+using SoulboundNoKill.Example;
 using Xunit;
 
 namespace SoulboundNoKill.Tests
@@ -10,38 +7,23 @@ namespace SoulboundNoKill.Tests
     public class PluginTests
     {
         // The plug-in's patches and its stage event are process-wide: it is created once.
-        static readonly GameObject loader = new GameObject("BepInEx_Manager");
+        static readonly Host host;
 
         static PluginTests()
         {
             Directory.CreateDirectory("BepInEx/config");
             File.WriteAllText("BepInEx/config/ralrorio.SoulboundNoKill.cfg", "[General]\nSceneMatch = Pit_Stage, ,Ruins\n");
-            NetworkServer.active = true;
-            loader.AddComponent<SoulboundNoKillPlugin>();
+            host = new Host();
         }
 
         [Fact]
         public void LoaderCreatesPluginThatReadsItsSettingsAndPatchesTheGame()
         {
-            var master = new GameObject("PlayerMaster").AddComponent<CharacterMaster>();
-            master.gameObject.AddComponent<PlayerCharacterMasterController>();
-            var player = new GameObject("Player");
-            var motor = player.AddComponent<CharacterMotor>();
-            var health = player.AddComponent<HealthComponent>();
-            master.body = player.AddComponent<CharacterBody>();
-            master.body.master = master;
-            SceneCatalog.LoadScene(new SceneDef { cachedName = "pit_stage", nameToken = "MAP_PIT" });
-
-            health.combinedHealth = 100;
-            master.body.footPosition = new Vector3(0, 20, 0);
-            motor.isGrounded = true;
-            loader.SendMessage("FixedUpdate");
-            master.body.footPosition = new Vector3(0, -30, 0);
-            motor.isGrounded = false;
-            health.Suicide();
-
-            Assert.True(health.alive);
-            Assert.Equal(20, master.body.footPosition.y);
+            host.LoadStage("pit_stage", "MAP_PIT", null);
+            host.StandThenFall();
+            host.Kill("suicide");
+            Assert.True(host.health.alive);
+            Assert.Equal(20, host.player.footPosition.y);
         }
     }
 }

@@ -149,8 +149,6 @@ namespace SoulboundNoKill
             // Within 0.5 seconds of a rescue, later calls still cancel the death without
             // teleporting again.
             if (lastRescueTime.TryGetValue(body, out float last) && Time.time - last < 0.5f) return true;
-            // The timestamp is written before a destination is looked up.
-            lastRescueTime[body] = Time.time;
 
             Vector3 dest;
             // A body with no grounded position since the stage loaded gets a safe spot searched
@@ -161,6 +159,8 @@ namespace SoulboundNoKill
                 if (safeDest == null) { Log.LogWarning($"[{source}] No safe ground found for {body.GetDisplayName()}; letting the death happen."); return false; }
                 dest = safeDest.Value;
             }
+            // The timestamp is written only once a destination is found.
+            lastRescueTime[body] = Time.time;
             // Clearing velocity keeps the fall speed from carrying over after the teleport.
             if (body.characterMotor) body.characterMotor.velocity = Vector3.zero;
             TeleportHelper.TeleportBody(body, dest);

@@ -147,12 +147,14 @@ namespace SoulboundNoKill.Tests
         public void PlayerThatNeverTouchedGroundIsPutOnSafeGroundOrDiesWithNone()
         {
             host.player.footPosition = new Vector3(0, -30, 0);
-            host.Kill("kill zone");
-            Assert.Equal("(5.00, 0.00, 5.00)", host.player.footPosition.ToString());
             TeleportHelper.groundNodes.Clear();
-            Time.time += 1;
             host.Kill("kill zone");
             Assert.False(host.health.alive);
+            // A failed attempt does not hold back the next hook's rescue within half a second.
+            TeleportHelper.groundNodes.Add(new Vector3(5, 0, 5));
+            host.health.combinedHealth = 100;
+            host.Kill("kill zone");
+            Assert.Equal("(5.00, 0.00, 5.00)", host.player.footPosition.ToString());
         }
 
         [Fact]
